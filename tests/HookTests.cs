@@ -16,15 +16,6 @@ namespace WiderBlasts.Tests
         // Three lenses at the default 0.2 area per stack.
         private static readonly float ThreeLenses = MathF.Sqrt(1.6f);
 
-        private static bool WasHit(GameObject body) => body.GetComponent<HealthComponent>().health < 100f;
-
-        private static EntityStateMachine Run(GameObject body, EntityState state)
-        {
-            EntityStateMachine machine = body.AddComponent<EntityStateMachine>();
-            machine.SetState(state);
-            return machine;
-        }
-
         private static BlastAttack Blast(GameObject attacker, float radius, DamageSource source)
         {
             return new BlastAttack

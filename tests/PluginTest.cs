@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using EntityStates;
 using Example;
 using RoR2;
 using UnityEngine;
@@ -45,6 +46,16 @@ namespace WiderBlasts.Tests
             body.AddComponent<Inventory>().GiveItem(WiderBlastsPlugin.ItemDef, lenses);
             body.AddComponent<HealthComponent>().health = health;
             return body;
+        }
+
+        protected static bool WasHit(GameObject body) => body.GetComponent<HealthComponent>().health < 100f;
+
+        // The state runs in a new state machine on the body.
+        protected static EntityStateMachine Run(GameObject body, EntityState state)
+        {
+            EntityStateMachine machine = body.AddComponent<EntityStateMachine>();
+            machine.SetState(state);
+            return machine;
         }
 
         protected GameObject Made(GameObject gameObject)
