@@ -100,7 +100,7 @@ namespace Example
             search.RefreshCandidates();
             foreach (HealthComponent target in search.candidates.Where(h => h.gameObject != gameObject))
             {
-                target.TakeDamage(new DamageInfo { attacker = gameObject, damage = 10f });
+                target.TakeDamage(new DamageInfo { damage = 10f });
             }
         }
     }

@@ -181,19 +181,27 @@ namespace WiderBlasts.Tests
 
         private float nextSwing;
 
+        // A 2 m hit box centred 2 m past x; a body at x + 3.2 stands just beyond its edge.
+        private HitBoxGroup HitBoxes(GameObject body, float x)
+        {
+            GameObject box = Made(new GameObject("HitBox"));
+            box.transform.parent = body.transform;
+            box.transform.position = new Vector3(x + 2f, 0f, 0f);
+            box.transform.localScale = new Vector3(2f, 2f, 2f);
+            HitBoxGroup group = body.AddComponent<HitBoxGroup>();
+            group.hitBoxes = new[] { box.AddComponent<HitBox>() };
+            return group;
+        }
+
         // Whether a swing of the state reaches a body just past the edge of the base hit box.
         private bool SwingReaches(EntityState state)
         {
             float x = nextSwing += 100f;
             GameObject body = Body(x, lenses: 3);
-            GameObject box = Made(new GameObject("HitBox"));
-            box.transform.parent = body.transform;
-            box.transform.position = new Vector3(x + 2f, 0f, 0f);
-            box.transform.localScale = new Vector3(2f, 2f, 2f);
-            body.AddComponent<HitBoxGroup>().hitBoxes = new[] { box.AddComponent<HitBox>() };
+            HitBoxGroup group = HitBoxes(body, x);
             GameObject victim = Body(x + 3.2f);
             Run(body, state).ManagedFixedUpdate();
-            Assert.Equal(2f, box.transform.localScale.x);
+            Assert.Equal(2f, group.hitBoxes[0].transform.localScale.x);
             return WasHit(victim);
         }
 
@@ -214,13 +222,9 @@ namespace WiderBlasts.Tests
         {
             Start(false, false);
             GameObject body = Body(0f, lenses: 3);
-            GameObject box = Made(new GameObject("HitBox"));
-            box.transform.position = new Vector3(2f, 0f, 0f);
-            box.transform.localScale = new Vector3(2f, 2f, 2f);
+            HitBoxGroup group = HitBoxes(body, 0f);
             GameObject projectile = Made(new GameObject("projectile"));
             projectile.AddComponent<ProjectileController>().owner = body;
-            HitBoxGroup group = box.AddComponent<HitBoxGroup>();
-            group.hitBoxes = new[] { box.AddComponent<HitBox>() };
             GameObject victim = Body(3.2f);
             new OverlapAttack
             {

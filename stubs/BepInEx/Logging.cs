@@ -6,12 +6,13 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
 
-        public string SourceName { get; }
         public List<string> Lines { get; } = new List<string>();
 
         public void LogDebug(object data) => Log("Debug", data);
@@ -24,7 +25,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            string line = "[" + level.PadRight(7) + ": " + SourceName + "] " + data;
+            string line = "[" + level.PadRight(7) + ": " + sourceName + "] " + data;
             Lines.Add(line);
             Console.WriteLine(line);
         }

@@ -23,7 +23,7 @@ namespace RoR2
             List<HealthComponent> victims = HealthComponent.LivingWithin(position, radius).Where(h => h.gameObject != attacker).ToList();
             foreach (HealthComponent victim in victims)
             {
-                victim.TakeHit(new DamageInfo { attacker = attacker, inflictor = inflictor, damage = baseDamage, damageType = damageType });
+                victim.TakeHit(new DamageInfo { damage = baseDamage });
             }
             return victims.Count;
         }
@@ -47,7 +47,7 @@ namespace RoR2
                 .ToList();
             foreach (HealthComponent victim in victims)
             {
-                victim.TakeHit(new DamageInfo { attacker = attacker, inflictor = inflictor, damage = damage, damageType = damageType });
+                victim.TakeHit(new DamageInfo { damage = damage });
             }
             return victims.Count;
         }

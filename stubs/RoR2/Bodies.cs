@@ -59,7 +59,7 @@ namespace RoR2
             health -= damageInfo.damage;
             if (!alive && GlobalEventManager.instance)
             {
-                GlobalEventManager.instance.HandleCharacterDeath(new DamageReport(damageInfo, this));
+                GlobalEventManager.instance.HandleCharacterDeath(new DamageReport(this));
             }
         }
 
@@ -96,20 +96,15 @@ namespace RoR2
 
     public class DamageInfo
     {
-        public GameObject attacker;
-        public GameObject inflictor;
         public float damage;
-        public DamageTypeCombo damageType;
     }
 
     public class DamageReport
     {
-        public readonly DamageInfo damageInfo;
         public readonly CharacterBody victimBody;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
+        public DamageReport(HealthComponent victim)
         {
-            this.damageInfo = damageInfo;
             victimBody = victim.GetComponent<CharacterBody>();
         }
     }
