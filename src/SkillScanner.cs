@@ -49,6 +49,11 @@ namespace WiderBlasts
                 .Split(',').Select(s => s.Trim()).Where(s => s.Length > 0), StringComparer.OrdinalIgnoreCase);
 
             Results.Clear();
+            ExplosionProjectileIndices.Clear();
+            ZoneProjectileIndices.Clear();
+            SkillStateTypes.Clear();
+            ExcludedStateTypes.Clear();
+            StateOnlyPrimary.Clear();
             try
             {
                 foreach (var survivor in RoR2.SurvivorCatalog.orderedSurvivorDefs)

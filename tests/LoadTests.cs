@@ -65,6 +65,15 @@ namespace WiderBlasts.Tests
             Assert.Contains("  -            Utility: Sidestep", report);
             Assert.Contains(typeof(RocketHop), SkillScanner.ExcludedStateTypes);
             Assert.DoesNotContain(typeof(RocketHop), SkillScanner.SkillStateTypes);
+
+            // A scan run again with another exclusion starts from empty sets.
+            WiderBlastsPlugin.ExcludedSkills.Value = "sticky charge";
+            SkillScanner.Scan();
+            Assert.Contains(typeof(StickyCharge), SkillScanner.ExcludedStateTypes);
+            Assert.DoesNotContain(typeof(StickyCharge), SkillScanner.SkillStateTypes);
+            Assert.Empty(SkillScanner.ExplosionProjectileIndices);
+            Assert.Contains(typeof(RocketHop), SkillScanner.SkillStateTypes);
+            Assert.DoesNotContain(typeof(RocketHop), SkillScanner.ExcludedStateTypes);
         }
 
         // In a process of its own, where neither optional plug-in's assembly was ever loaded.

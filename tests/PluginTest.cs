@@ -68,11 +68,6 @@ namespace WiderBlasts.Tests
         {
             made.ForEach(UnityEngine.Object.Destroy);
             UnityEngine.Object.Destroy(Host.Plugins);
-            SkillScanner.SkillStateTypes.Clear();
-            SkillScanner.ExcludedStateTypes.Clear();
-            SkillScanner.ExplosionProjectileIndices.Clear();
-            SkillScanner.ZoneProjectileIndices.Clear();
-            SkillScanner.StateOnlyPrimary.Clear();
             Directory.Delete(folder, true);
         }
     }
