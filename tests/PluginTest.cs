@@ -14,7 +14,7 @@ namespace WiderBlasts.Tests
 {
     /// <summary>
     /// Starts the plug-in through the example's host in a game folder of its own, and puts the world
-    /// back after each test: its bodies, the plug-in's patches and the scan's sets.
+    /// back after each test: its bodies and the plug-in's patches.
     /// </summary>
     public abstract class PluginTest : IDisposable
     {

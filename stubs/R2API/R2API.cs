@@ -74,12 +74,8 @@ namespace R2API
                 loreToken = loreToken,
                 pickupToken = pickupToken,
                 pickupIconSprite = pickupIconSprite,
-                pickupModelPrefab = pickupModelPrefab,
                 tier = tier == ItemTier.AssignedAtRuntime && itemTierDef ? itemTierDef.tier : tier,
                 tierDef = itemTierDef,
-                tags = tags,
-                canRemove = canRemove,
-                hidden = hidden,
             };
         }
 

@@ -87,7 +87,6 @@ namespace RoR2.UI
 
         public TokenParamsPair headerToken;
         public TokenParamsPair descriptionToken;
-        public readonly List<string> buttonTokens = new List<string>();
 
         public static SimpleDialogBox Create(object owner)
         {
@@ -98,7 +97,6 @@ namespace RoR2.UI
 
         public void AddCancelButton(string token)
         {
-            buttonTokens.Add(token);
         }
 
         public struct TokenParamsPair

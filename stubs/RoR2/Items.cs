@@ -34,12 +34,8 @@ namespace RoR2
         public string descriptionToken;
         public string loreToken;
         public Sprite pickupIconSprite;
-        public GameObject pickupModelPrefab;
         public ItemTier tier;
         public ItemTierDef tierDef;
-        public ItemTag[] tags;
-        public bool canRemove;
-        public bool hidden;
     }
 
     public static class ItemCatalog
