@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
-using Reflection = System.Reflection.Assembly;
 
 namespace WiderBlasts
 {
@@ -29,9 +28,9 @@ namespace WiderBlasts
         internal static readonly Dictionary<Type, bool> StateOnlyPrimary = new();
         internal static readonly List<SurvivorInfo> Results = new();
 
-        private static readonly Dictionary<Reflection, Mono.Cecil.ModuleDefinition> modules = new();
-        private static readonly Dictionary<string, Reflection> assembliesByName = new();
-        private static Reflection ror2Assembly;
+        private static readonly Dictionary<Assembly, Mono.Cecil.ModuleDefinition> modules = new();
+        private static readonly Dictionary<string, Assembly> assembliesByName = new();
+        private static Assembly ror2Assembly;
         private static HashSet<string> excludedNames;
 
         internal static void Scan()
