@@ -317,7 +317,7 @@ namespace WiderBlasts
             foreach (var behaviour in prefab.GetComponentsInChildren<MonoBehaviour>(true))
             {
                 if (!behaviour) continue;
-                foreach (var field in AllFields(((object)behaviour).GetType(), typeof(UnityEngine.MonoBehaviour)))
+                foreach (var field in AllFields(behaviour.GetType(), typeof(UnityEngine.MonoBehaviour)))
                 {
                     if (field.IsStatic || field.FieldType != typeof(GameObject)) continue;
                     var go = field.GetValue(behaviour) as GameObject;
@@ -363,9 +363,9 @@ namespace WiderBlasts
         {
             switch (ins.Operand)
             {
-                case Mono.Cecil.MethodReference to:
+                case Mono.Cecil.MethodReference methodRef:
                 {
-                    var declaring = to.DeclaringType.FullName;
+                    var declaring = methodRef.DeclaringType.FullName;
                     if (ins.OpCode == Mono.Cecil.Cil.OpCodes.Newobj)
                     {
                         switch (declaring)
@@ -375,14 +375,14 @@ namespace WiderBlasts
                             case "RoR2.OverlapAttack": current.Melee = true; return;
                         }
                         // State transitions: new Fly(...)
-                        var newType = ResolveType(to.DeclaringType);
+                        var newType = ResolveType(methodRef.DeclaringType);
                         if (newType != null && typeof(EntityStates.EntityState).IsAssignableFrom(newType)) { EnqueueState(newType); return; }
                     }
-                    if (declaring == "RoR2.BlastAttack" && to.Name == "Fire") { current.BlastInCode = true; return; }
+                    if (declaring == "RoR2.BlastAttack" && methodRef.Name == "Fire") { current.BlastInCode = true; return; }
                     // This is matched by name because BaseState is skipped when walking a state's
                     // class, so its body is never read.
-                    if (to.Name == "InitMeleeOverlap") { current.Melee = true; return; } // inherited from BaseState, which is excluded from this walk
-                    if ((declaring == "UnityEngine.Physics" || declaring == "RoR2.HGPhysics") && to.Name.StartsWith("OverlapSphere"))
+                    if (methodRef.Name == "InitMeleeOverlap") { current.Melee = true; return; } // inherited from BaseState, which is excluded from this walk
+                    if ((declaring == "UnityEngine.Physics" || declaring == "RoR2.HGPhysics") && methodRef.Name.StartsWith("OverlapSphere"))
                     {
                         // The flag is only ever raised here, so once any unsuppressed sphere check
                         // is seen the skill keeps it even if later states are special cases.
@@ -391,10 +391,10 @@ namespace WiderBlasts
                     }
 
                     // Follow calls within the same module: any method of a mod, and the game's own EntityStates helpers.
-                    if (depth < MaxCallDepth && to.DeclaringType.Scope == method.Module
-                        && (method.Module.Assembly.Name.Name != ror2Assembly.GetName().Name || OuterNamespace(to.DeclaringType).StartsWith("EntityStates")))
+                    if (depth < MaxCallDepth && methodRef.DeclaringType.Scope == method.Module
+                        && (method.Module.Assembly.Name.Name != ror2Assembly.GetName().Name || OuterNamespace(methodRef.DeclaringType).StartsWith("EntityStates")))
                     {
-                        var callee = to.Resolve();
+                        var callee = methodRef.Resolve();
                         // Methods declared on state types are not followed here; those states
                         // reach the scan through the queue, where their whole class is read once.
                         if (callee != null && !IsEntityStateType(callee.DeclaringType)) ScanMethod(callee, depth + 1);
