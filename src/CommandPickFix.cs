@@ -22,14 +22,14 @@ namespace WiderBlasts
             {
                 // Looked up by name, so LookingGlass is not needed at build time; if it is absent,
                 // nothing is patched and nothing is logged.
-                Type submit = AccessTools.TypeByName("LookingGlass.CommandItemCount.CommandItemCountClass");
-                if (submit == null)
+                Type commandItemCount = AccessTools.TypeByName("LookingGlass.CommandItemCount.CommandItemCountClass");
+                if (commandItemCount == null)
                 {
                     return;
                 }
-                MethodInfo target = AccessTools.Method(submit, "SubmitChoice",
+                MethodInfo target = AccessTools.Method(commandItemCount, "SubmitChoice",
                     new[] { typeof(Action<PickupPickerController, int>), typeof(PickupPickerController), typeof(int) });
-                optionMapField = AccessTools.Field(submit, "optionMap");
+                optionMapField = AccessTools.Field(commandItemCount, "optionMap");
                 if (target == null || optionMapField == null)
                 {
                     WiderBlastsPlugin.Log.LogInfo("Command pick fix: this LookingGlass version doesn't remap picks, not needed");
