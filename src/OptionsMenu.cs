@@ -27,7 +27,6 @@ namespace WiderBlasts {
             );
             if (WiderBlastsPlugin.IconSprite) ModSettingsManager.SetModIcon(WiderBlastsPlugin.IconSprite, WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
 
-            var area = WiderBlastsPlugin.AreaPerStack;
             var areaConfig = new StepSliderConfig {
                 min = 0.01f,
                 max = 0.5f,
@@ -37,17 +36,15 @@ namespace WiderBlasts {
                 name = "Area Per Stack",
                 description = "Extra ground area covered by skill areas, per stack. Default 20% (about +9.5% radius for one stack)."
             };
-            ModSettingsManager.AddOption(new StepSliderOption(area, areaConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
+            ModSettingsManager.AddOption(new StepSliderOption(WiderBlastsPlugin.AreaPerStack, areaConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
 
-            var melee = WiderBlastsPlugin.MeleeScaling;
             var meleeChoice = new ChoiceConfig {
                 category = "Item",
                 name = "Melee Hitboxes",
                 description = "Which melee swing hitboxes the item grows.\n\n<style=cIsDamage>NonPrimary</style>: Secondary, Utility and Special skills (default).\n<style=cIsDamage>All</style>: primaries too.\n<style=cIsDamage>Off</style>: no melee scaling."
             };
-            ModSettingsManager.AddOption(new ChoiceOption(melee, meleeChoice), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
+            ModSettingsManager.AddOption(new ChoiceOption(WiderBlastsPlugin.MeleeScaling, meleeChoice), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
 
-            var exclusions = WiderBlastsPlugin.ExcludedSkills;
             var inputConfig = new InputFieldConfig {
                 category = "Item",
                 name = "Excluded Skills",
@@ -55,23 +52,21 @@ namespace WiderBlasts {
                 submitOn = InputFieldConfig.SubmitEnum.OnExitOrSubmit,
                 restartRequired = true
             };
-            ModSettingsManager.AddOption(new StringInputFieldOption(exclusions, inputConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
+            ModSettingsManager.AddOption(new StringInputFieldOption(WiderBlastsPlugin.ExcludedSkills, inputConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
 
-            var killFix = WiderBlastsPlugin.KillChainFix;
             var killFixConfig = new CheckBoxConfig {
                 category = "Fixes",
                 name = "Kill Chain Crash Fix",
                 description = "Stops long chains of on-kill effects (Gasoline killing an enemy whose Gasoline kills the next, and so on) from crashing the game. Kills are handled one after another instead of inside each other, in the same frame.\n\nOnly matters for the host."
             };
-            ModSettingsManager.AddOption(new CheckBoxOption(killFix, killFixConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
+            ModSettingsManager.AddOption(new CheckBoxOption(WiderBlastsPlugin.KillChainFix, killFixConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
 
-            var pickFix = WiderBlastsPlugin.CommandQueuePickFix;
             var pickFixConfig = new CheckBoxConfig {
                 category = "Fixes",
                 name = "Command Queue Pick Fix",
                 description = "With LookingGlass and CommandQueue installed, a queued pick could leave the command cube stuck greyed out, or give the wrong item. This passes CommandQueue's pick straight through.\n\nEach player needs it for their own picks."
             };
-            ModSettingsManager.AddOption(new CheckBoxOption(pickFix, pickFixConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
+            ModSettingsManager.AddOption(new CheckBoxOption(WiderBlastsPlugin.CommandQueuePickFix, pickFixConfig), WiderBlastsPlugin.PluginGUID, WiderBlastsPlugin.PluginName);
 
             // Changing the melee mode changes which skills count as affected, so the description
             // and per-survivor texts are rebuilt.
