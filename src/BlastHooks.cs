@@ -30,7 +30,7 @@ namespace WiderBlasts
             { typeof(EntityStates.Merc.EvisDash), "dash catch radius" },
         };
 
-        // Which melee attacks get scaled (“Melee (beta)” option).
+        // Which melee attacks get scaled (the “Melee Hitboxes” setting).
         internal static bool MeleeAllowedForSlot(SkillSlot slot)
         {
             switch (WiderBlastsPlugin.MeleeScaling.Value)
