@@ -222,7 +222,7 @@ namespace WiderBlasts
             foreach (var field in AllFields(stateType, typeof(EntityStates.EntityState)))
             {
                 // Fields of an open generic base cannot be read, so they are skipped.
-                if (field.DeclaringType.ContainsGenericParameters) continue; // open generic base
+                if (field.DeclaringType.ContainsGenericParameters) continue;
                 object value;
                 try { value = field.IsStatic ? field.GetValue(null) : (instance != null ? field.GetValue(instance) : null); }
                 catch (Exception) { continue; }
@@ -273,7 +273,7 @@ namespace WiderBlasts
             var projectile = prefab.GetComponent<RoR2.Projectile.ProjectileController>();
             // A prefab with a body but no projectile controller is a character, not a blast, so it
             // is skipped before its components are read.
-            if (!projectile && prefab.GetComponent<RoR2.CharacterBody>()) return; // bodies/survivors, not blasts
+            if (!projectile && prefab.GetComponent<RoR2.CharacterBody>()) return;
 
             int projectileIndex = projectile ? RoR2.ProjectileCatalog.GetProjectileIndex(projectile) : -1;
             var explosions = prefab.GetComponentsInChildren<RoR2.Projectile.ProjectileExplosion>(true);
@@ -381,7 +381,7 @@ namespace WiderBlasts
                     if (declaring == "RoR2.BlastAttack" && methodRef.Name == "Fire") { current.BlastInCode = true; return; }
                     // This is matched by name because BaseState is skipped when walking a state's
                     // class, so its body is never read.
-                    if (methodRef.Name == "InitMeleeOverlap") { current.Melee = true; return; } // inherited from BaseState, which is excluded from this walk
+                    if (methodRef.Name == "InitMeleeOverlap") { current.Melee = true; return; }
                     if ((declaring == "UnityEngine.Physics" || declaring == "RoR2.HGPhysics") && methodRef.Name.StartsWith("OverlapSphere"))
                     {
                         // The flag is only ever raised here, so once any unsuppressed sphere check
